@@ -23,9 +23,10 @@ static class Program {
 			Maps = LoadMaps();
 			Maps.GetType("MemberMaps.Program").GetMethod("EnableLongPaths", Any).Invoke(null, null);
 			if (args.Length == 1 && File.Exists(args[0])) Application.Run(Map(args[0]));
-			else new System.Windows.Application().Run(new MemberWindow());
+			else ShowMemberWindow();
 		} catch (Exception ex) { MessageBox.Show(ex.GetBaseException().Message, "TelneLor Installer"); }
 	}
+	static void ShowMemberWindow() { new System.Windows.Application().Run(new MemberWindow()); }
 	internal static Assembly LoadMaps() {
 		using (var input = Assembly.GetExecutingAssembly().GetManifestResourceStream("MemberMaps.exe"))
 		using (var output = new MemoryStream()) { input.CopyTo(output); return Assembly.Load(output.ToArray()); }
