@@ -51,7 +51,7 @@ namespace DalmeRen {
             return r;
         }
         internal static HttpWebResponse Get(string path) {
-            var req = (HttpWebRequest)WebRequest.Create(Origin + path);
+            var req = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("TELNELOR_ORIGIN") ?? Origin) + path);
             req.AllowAutoRedirect = false; req.Timeout = 30000; req.ReadWriteTimeout = 60000; req.UserAgent = "TelneLor-Installer/2.0";
             req.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
             var res = (HttpWebResponse)req.GetResponse();
