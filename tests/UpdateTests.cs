@@ -93,9 +93,9 @@ namespace DalmeRen {
     }
 
     public class InstallerUpdateTests {
-        static string Installer(string version) {
+        static string NewerInstaller() {
             var exe = Path.Combine(MapTests.Temp(), "TelneLor Installer.exe");
-            var source = "[assembly: System.Reflection.AssemblyVersion(\"" + version + "\")] [assembly: System.Reflection.AssemblyProduct(\"TelneLor Installer\")] static class P { static void Main() { } }";
+            var source = "[assembly: System.Reflection.AssemblyVersion(\"2.1.0.0\")] [assembly: System.Reflection.AssemblyProduct(\"TelneLor Installer\")] static class P { static void Main() { } }";
             var built = CodeDomProvider.CreateProvider("CSharp").CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = exe }, source);
             Assert.False(built.Errors.HasErrors);
             return exe;
@@ -108,7 +108,7 @@ namespace DalmeRen {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", MapTests.Temp());
             try {
                 using (var site = new Site()) {
-                    DownloadsSite.PublishInstaller(site.Folder, Installer("2.1.0.0"));
+                    DownloadsSite.PublishInstaller(site.Folder, NewerInstaller());
                     var manifest = InstallerUpdate.FetchManifest();
                     var downloaded = InstallerUpdate.Download(manifest);
                     Assert.Equal(new Version(2, 1, 0, 0), System.Reflection.AssemblyName.GetAssemblyName(downloaded).Version);
@@ -123,7 +123,7 @@ namespace DalmeRen {
         [Fact]
         public void AnInstallerThatIsNotNewerIsRefused() {
             using (var site = new Site()) {
-                DownloadsSite.PublishInstaller(site.Folder, Installer("2.0.0.0"));
+                DownloadsSite.PublishInstaller(site.Folder, typeof(InstallerUpdate).Assembly.Location);
                 Assert.Equal("This installer is already up to date.", Assert.Throws<InvalidDataException>(() => InstallerUpdate.Download(InstallerUpdate.FetchManifest())).Message);
             }
         }
