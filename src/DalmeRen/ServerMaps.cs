@@ -41,7 +41,7 @@ namespace DalmeRen
             List<MapDestination> saves = new List<MapDestination>();
             string root = MultiplayerRoot(profile);
             if (!PlainDirectory(root)) return saves;
-            string currentWorld = (string)Program.Maps.GetType("MemberMaps.MapSet").GetField("WorldId", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetRawConstantValue();
+            string currentWorld = (string)Program.Maps.GetType("MemberMaps.MapSet").GetField("WorldId", Program.Any).GetRawConstantValue();
             try
             {
                 foreach (string folder in Directory.EnumerateDirectories(root, "telnelor*"))
@@ -84,15 +84,15 @@ namespace DalmeRen
             }
             Type profileType = Program.Maps.GetType("MemberMaps.Profile");
             object profile = Activator.CreateInstance(profileType, true);
-            profileType.GetField("Name", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).SetValue(profile, target.Profile.Name);
-            profileType.GetField("Root", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).SetValue(profile, target.Profile.Root);
+            profileType.GetField("Name", Program.Any).SetValue(profile, target.Profile.Name);
+            profileType.GetField("Root", Program.Any).SetValue(profile, target.Profile.Root);
             Type choiceType = Program.Maps.GetType("MemberMaps.Choice");
             object choice = Activator.CreateInstance(choiceType, true);
-            choiceType.GetField("Profile", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).SetValue(choice, profile);
-            choiceType.GetField("Folder", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).SetValue(choice, folder);
-            choiceType.GetField("Multiplayer", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).SetValue(choice, true);
-            object result = Program.Maps.GetType("MemberMaps.Transfer").GetMethod("Install", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(null, new object[] { source, choice, report });
-            return (string)result.GetType().GetField("Backup", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(result);
+            choiceType.GetField("Profile", Program.Any).SetValue(choice, profile);
+            choiceType.GetField("Folder", Program.Any).SetValue(choice, folder);
+            choiceType.GetField("Multiplayer", Program.Any).SetValue(choice, true);
+            object result = Program.Maps.GetType("MemberMaps.Transfer").GetMethod("Install", Program.Any).Invoke(null, new object[] { source, choice, report });
+            return (string)result.GetType().GetField("Backup", Program.Any).GetValue(result);
         }
     }
 }
