@@ -69,14 +69,14 @@ namespace DalmeRen
             }
             using (var stream = asm.GetManifestResourceStream("Cyvivex.ico")) Icon = BitmapFrame.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
             using (var stream = asm.GetManifestResourceStream("member-character.png")) {
-                var title = new BitmapImage();
-                title.BeginInit();
-                title.CacheOption = BitmapCacheOption.OnLoad;
-                title.StreamSource = stream;
-                title.SourceRect = new Int32Rect(97, 139, 479, 675);
-                title.EndInit();
-                title.Freeze();
-                ((ImageBrush)Find<Rectangle>("Character").Fill).ImageSource = title;
+                var character = new BitmapImage();
+                character.BeginInit();
+                character.CacheOption = BitmapCacheOption.OnLoad;
+                character.StreamSource = stream;
+                character.SourceRect = new Int32Rect(97, 139, 479, 675);
+                character.EndInit();
+                character.Freeze();
+                ((ImageBrush)Find<Rectangle>("Character").Fill).ImageSource = character;
             }
             using (var stream = asm.GetManifestResourceStream("map-pin.png")) {
                 var pin = BitmapFrame.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
@@ -208,8 +208,8 @@ namespace DalmeRen
             if (installerManifest == null) return;
             SetBusy(true); SetStatus("Downloading the installer update…", false, false);
             try {
-                var payload = await Task.Run(() => InstallerUpdate.Download(installerManifest));
-                InstallerUpdate.RestartWith(payload);
+                var downloaded = await Task.Run(() => InstallerUpdate.Download(installerManifest));
+                InstallerUpdate.RestartWith(downloaded);
                 SetBusy(false); Close();
             } catch (Exception ex) { SetStatus("Installer update failed. " + ex.GetBaseException().Message, true, false); }
             finally { if (!closed) SetBusy(false); }
